@@ -13,6 +13,9 @@ namespace WindowsKeyInstall
 {
     public class App : Application
     {
+        [STAThread]
+        public static void Main() { new App().Run(); }
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
