@@ -589,12 +589,13 @@ namespace WindowsKeyInstall
                 try { Clipboard.SetText(sb.ToString()); done = true; }
                 catch { Thread.Sleep(60); }        // 剪貼簿偶爾被其他程式佔住，短暫重試
             }
-            // The original label is captured before being replaced. The timer stops itself so the
-            // label is restored exactly once, after 2.5 s.
-            object original = source.Content;
+            // The original label is kept in Tag until it is restored, so a second click within
+            // 2.5 s does not take the copied message for the label. Each timer stops itself.
+            if (source.Tag == null) source.Tag = source.Content;
+            object original = source.Tag;
             source.Content = done ? "✓ 已複製，可以貼到聊聊" : "複製失敗，請拍照";
             var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
-            timer.Tick += (s, a) => { timer.Stop(); source.Content = original; };
+            timer.Tick += (s, a) => { timer.Stop(); source.Content = original; source.Tag = null; };
             timer.Start();
         }
 

@@ -180,6 +180,9 @@ namespace WindowsKeyInstall
         [DllImport("kernel32.dll", EntryPoint = "FormatMessage", CharSet = CharSet.Unicode)]
         static extern int FormatMessage(uint flags, IntPtr source, int id, uint lang, StringBuilder buffer, int size, IntPtr args);
 
+        [DllImport("kernel32.dll", EntryPoint = "FreeLibrary")]
+        static extern bool FreeLibrary(IntPtr module);
+
         public static ActivationOutcome ActivateInstalledKey(string partialKey)
         {
             ActivationOutcome result = new ActivationOutcome();
@@ -367,7 +370,10 @@ namespace WindowsKeyInstall
             StringBuilder sb = new StringBuilder(2048);
             // A return of zero means no text was found in either source; callers treat null as
             // having no system description.
-            if (FormatMessage(flags, handle, code, 0, sb, sb.Capacity, IntPtr.Zero) <= 0) return null;
+            int length = FormatMessage(flags, handle, code, 0, sb, sb.Capacity, IntPtr.Zero);
+            // The module is only needed for the lookup, so it is released before either return.
+            if (handle != IntPtr.Zero) FreeLibrary(handle);
+            if (length <= 0) return null;
             return sb.ToString().Trim();
         }
 
