@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
-using System.Windows.Threading;
 
 namespace WindowsKeyInstall
 {
