@@ -377,16 +377,16 @@ namespace WindowsKeyInstall
                 row.ColumnDefinitions.Add(new ColumnDefinition());
 
                 var icon = new Border { Width = 30, Height = 30, VerticalAlignment = VerticalAlignment.Top };
-                var textBox = new StackPanel { Margin = new Thickness(16, 0, 0, 0) };
+                var textPanel = new StackPanel { Margin = new Thickness(16, 0, 0, 0) };
                 var title = new TextBlock { Text = StepTitles[i], FontSize = 15.5, FontWeight = FontWeights.SemiBold };
-                textBox.Children.Add(title);
-                textBox.Children.Add(new TextBlock
+                textPanel.Children.Add(title);
+                textPanel.Children.Add(new TextBlock
                 {
                     Text = StepDetails[i], FontSize = 13, Foreground = Brush("#8B8B95"), Margin = new Thickness(0, 3, 0, 0)
                 });
-                Grid.SetColumn(textBox, 1);
+                Grid.SetColumn(textPanel, 1);
                 row.Children.Add(icon);
-                row.Children.Add(textBox);
+                row.Children.Add(textPanel);
                 StepList.Children.Add(row);
 
                 _stepIcons[i] = icon;
