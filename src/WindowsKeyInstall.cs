@@ -191,7 +191,7 @@ namespace WindowsKeyInstall
             if (product == null)
             {
                 result.NotWindowsKey = true;
-                result.OtherProductName = (FindProduct(partialKey, windowsOnly: false))?["Name"] as string;
+                result.OtherProductName = FindProduct(partialKey, windowsOnly: false)?["Name"] as string;
                 return result;
             }
             result.KmsKey = (product["Description"] as string ?? "").IndexOf("KMSCLIENT",
